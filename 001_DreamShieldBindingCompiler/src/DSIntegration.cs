@@ -64,6 +64,7 @@ namespace DreamShieldBindingCompiler
         /// <summary>
         /// Initialize the second part of the compiler
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static void InitializeSecond()
         {
             DorreTix.CDeployCompiler.BeginRequiestCompilerPlugins();

@@ -142,6 +142,7 @@ namespace DreamShieldBindingCompiler
             // have run for their types to resolve from the suite's folder.
             StandardCompiler = new DorreTix.CDeployCompiler();
             XmlCompiler = new DreamShield.Deployment.ProjectFormatter.Xml.DSXmlFormatter();
+            StandardCompiler.CompilerCallBack = new SetupCompiler_MessageHanler(this);
 
             #endregion
 

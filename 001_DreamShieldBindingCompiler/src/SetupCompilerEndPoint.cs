@@ -20,8 +20,18 @@ namespace DreamShieldBindingCompiler
             DSIntegration.Initialize(dreamshieldPath);
             // The compiler is created only after initialization, because its constructor needs the
             // suite's types to resolve.
-            Compiler = new SetupCompiler();
+            Compiler = CreateCompiler();
         } // constructor: SetupCompilerEndPoint
+
+        /// <summary>
+        /// Creates the compiler; kept out of the constructor, since Mono resolves the types of a
+        /// method's objects when it compiles the method, before DSIntegration could resolve them
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static SetupCompiler CreateCompiler()
+        {
+            return new SetupCompiler();
+        } // method: CreateCompiler
 
         /// <summary>
         /// Gets or sets the location of the DreamShield installation

@@ -2,13 +2,13 @@ using System;
 using System.Data;
 using System.IO;
 using System.Collections.Generic;
-using DaldeVia.Data;
-using DaldeVia.Data.Implementations.Luna;
-using DaldeVia.Data.Models;
-using DaldeVia.Data.Collections;
-using DaldeVia.Deployment;
-using DaldeVia.IO.Utils.VFS;
-using DaldeVia.IDE.Globalization;
+using DreamShield.Data;
+using DreamShield.Data.Implementations.Luna;
+using DreamShield.Data.Models;
+using DreamShield.Data.Collections;
+using DreamShield.Deployment;
+using DreamShield.IO.Utils.VFS;
+using DreamShield.IDE.Globalization;
 
 namespace DorreTix
 {
@@ -146,7 +146,7 @@ namespace DorreTix
         /// <returns>Localized Formated String</returns>
         public static string langFmt(string template, params object[] args)
         {
-            return GlobalizationEngine.LocalGlobalizationEngine.LoadStringParam("DaldeVia.Installer.Compiler", template, args, false);
+            return GlobalizationEngine.LocalGlobalizationEngine.LoadStringParam("DreamShield.Installer.Compiler", template, args, false);
         }
 
         /// <summary>
@@ -157,7 +157,7 @@ namespace DorreTix
         /// <returns>Formated string</returns>
         public static string langFmt(CCompilerMessageId template, params object[] args)
         {
-            return GlobalizationEngine.LocalGlobalizationEngine.LoadStringParam("DaldeVia.Installer.Compiler", template.ToString(), args, false);
+            return GlobalizationEngine.LocalGlobalizationEngine.LoadStringParam("DreamShield.Installer.Compiler", template.ToString(), args, false);
         }
 
         /// <summary>
@@ -200,7 +200,7 @@ namespace DorreTix
               new List<KeyValuePair<NotCaseSensitiveString, string>>();
             foreach (var v in additionnalDirs)
                 Dirs.Add(v);
-            return DaldeVia.Deployment.Utils.ParsePath(p, Dirs.ToArray());
+            return DreamShield.Deployment.Utils.ParsePath(p, Dirs.ToArray());
         }
 
 
@@ -314,6 +314,27 @@ namespace DorreTix
         }
 
         /// <summary>
+        /// Handle Information with no source and no data
+        /// </summary>
+        /// <param name="id">Id</param>
+        /// <param name="Message">Message</param>
+        public void HandleInformation(CCompilerMessageId id, string Message)
+        {
+            HandleInformation(id, Message, "", null);
+        }
+
+        /// <summary>
+        /// Handle Information with no data
+        /// </summary>
+        /// <param name="id">Id</param>
+        /// <param name="Message">Message</param>
+        /// <param name="Source">Source</param>
+        public void HandleInformation(CCompilerMessageId id, string Message, string Source)
+        {
+            HandleInformation(id, Message, Source, null);
+        }
+
+        /// <summary>
         /// Handle Hint
         /// </summary>
         /// <param name="id">Id</param>
@@ -365,6 +386,27 @@ namespace DorreTix
         }
 
         /// <summary>
+        /// Handle Error with no source and no data
+        /// </summary>
+        /// <param name="id">Id</param>
+        /// <param name="Message">Message</param>
+        public void HandleError(CCompilerMessageId id, string Message)
+        {
+            HandleError(id, Message, "", null);
+        }
+
+        /// <summary>
+        /// Handle Error with no data
+        /// </summary>
+        /// <param name="id">Id</param>
+        /// <param name="Message">Message</param>
+        /// <param name="Source">Source</param>
+        public void HandleError(CCompilerMessageId id, string Message, string Source)
+        {
+            HandleError(id, Message, Source, null);
+        }
+
+        /// <summary>
         /// Internal Compiler Error
         /// </summary>
         /// <param name="id">Id of message</param>
@@ -378,6 +420,16 @@ namespace DorreTix
             // ex.Source is used as the source. A null ex throws here.
             AddLogLine(MessageLevel.InternalError, id, ex.ToString(), ex.Source, null);
             compilerCallBack.HandleInternalError(id, ex, data);
+        }
+
+        /// <summary>
+        /// Internal Compiler Error with no data
+        /// </summary>
+        /// <param name="id">Id of message</param>
+        /// <param name="ex">Associated Exception</param>
+        public void HandleInternalError(CCompilerMessageId id, Exception ex)
+        {
+            HandleInternalError(id, ex, null);
         }
 
         /// <summary>

@@ -94,6 +94,7 @@ namespace DorreTix
         ErrorDreamShieldRuntimeIdInvalid,
         ErrorDreamShieldRuntimeFileNotFound,
         ErrorDreamShieldRuntimeSetupApplicationAlreadyDefined,
+        MessageFormatSource,
     }
 
     /// <summary>

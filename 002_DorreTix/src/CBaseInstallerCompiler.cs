@@ -1,15 +1,15 @@
 using System;
 using System.IO;
-using DaldeVia.Data;
-using DaldeVia.Data.Implementations.Luna;
-using DaldeVia.Data.Models;
+using DreamShield.Data;
+using DreamShield.Data.Implementations.Luna;
+using DreamShield.Data.Models;
 using System.Xml.Serialization;
-using DaldeVia.Data.Collections;
-using DaldeVia.Deployment;
-using DaldeVia.IO.Utils.VFS;
-using DaldeVia.Luna;
-using DaldeVia.Extentions;
-using DaldeVia.IDE.Globalization;
+using DreamShield.Data.Collections;
+using DreamShield.Deployment;
+using DreamShield.IO.Utils.VFS;
+using DreamShield.Luna;
+using DreamShield.Extentions;
+using DreamShield.IDE.Globalization;
 
 namespace DorreTix
 {

@@ -16,7 +16,6 @@ using DreamShield.Extentions;
 using DreamShield.IO.Utils.Runtime;
 using DreamShield.IO.Utils.VFS;
 using DreamShield.Luna.BaseTypes;
-using MSISupport;
 using DorreTix.MultiFx;
 using DorreTix.Plugins;
 using System;

@@ -2,11 +2,11 @@ using System;
 using System.Data;
 using System.Collections.Generic;
 using System.ComponentModel;
-using DaldeVia.IO.Utils.VFS;
-using DaldeVia.Data;
-using DaldeVia.Data.Models;
-using DaldeVia.Data.Collections;
-using DaldeVia.Data.Implementations.Luna;
+using DreamShield.IO.Utils.VFS;
+using DreamShield.Data;
+using DreamShield.Data.Models;
+using DreamShield.Data.Collections;
+using DreamShield.Data.Implementations.Luna;
 
 namespace DorreTix
 {
@@ -279,6 +279,16 @@ namespace DorreTix
             // GUID-to-entry map is always refreshed.
             result.RegComponent();
             return result;
+        }
+
+        /// <summary>
+        /// Get existing child key
+        /// </summary>
+        /// <param name="value">Component Child Guid</param>
+        /// <returns>Component Definition</returns>
+        public CInstallerComponentDefinition Child(Guid value)
+        {
+            return Child(value, false);
         }
 
         private void RegComponent()

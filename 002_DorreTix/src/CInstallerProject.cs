@@ -1,27 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using DaldeVia;
-using DaldeVia.Data;
-using DaldeVia.Data.IO;
-using DaldeVia.Data.Implementations.Luna;
-using DaldeVia.Data.Implementations.Luna.Descriptors;
-using DaldeVia.Data.Implementations.Luna.Interfaces;
-using DaldeVia.Data.Implementations.Luna.Interfaces.Serialization;
-using DaldeVia.Data.Implementations.Luna.Models.Streams;
-using DaldeVia.Data.Models;
-using DaldeVia.Data.Models.DataBound;
-using DaldeVia.Data.Models.Generated;
-using DaldeVia.IO.Utils.VFS;
+using DreamShield;
+using DreamShield.Data;
+using DreamShield.Data.IO;
+using DreamShield.Data.Implementations.Luna;
+using DreamShield.Data.Models;
+using DreamShield.Data.Models.Generated;
+using DreamShield.IO.Utils.VFS;
 using StdSetupUtils;
-using DaldeVia.Luna.Interfaces.Streams;
 using System.ComponentModel;
-using DaldeVia.IDE.Commons.Gui.CommonControls;
-using DaldeVia.IDE.Globalization;
-using DaldeVia.Data.Models.Relocalizables;
-using DaldeVia.Data.Models.Implementations.Serialization;
+using DreamShield.IDE.Commons.Gui.CommonControls;
+using DreamShield.IDE.Globalization;
 using System.Drawing;
-using DaldeVia.Deployment.Driver;
+using DreamShield.Deployment.Driver;
 
 namespace DorreTix
 {
@@ -219,7 +211,7 @@ namespace DorreTix
                     do { name = string.Format(DEFARCHIVE_Name, i++); } while (MediasContainer.ChildExists(name));
 
                     CInstallerMedia def = MediasContainer.GetChild(name);
-                    def.MediaDescription = GlobalizationEngine.LocalGlobalizationEngine.LoadString("DaldeVia.Installer.Compiler", "DefaultArchive");
+                    def.MediaDescription = GlobalizationEngine.LocalGlobalizationEngine.LoadString("DreamShield.Installer.Compiler", "DefaultArchive");
                     DefaultMediaName = def.MediaKey.Name;
 
                 }
@@ -418,9 +410,9 @@ namespace DorreTix
             set { properties["PrimaryFind_OnlyCDs"].setValue<bool>(value); }
         }
 
-        public int DaldeViaRuntimeId {
-            get { return DatabaseUtils.SafeGetValue<int>(properties["DaldeViaRuntimeId"]); }
-            set { properties["DaldeViaRuntimeId"].setValue<int>(value); }
+        public int DreamShieldRuntimeId {
+            get { return DatabaseUtils.SafeGetValue<int>(properties["DreamShieldRuntimeId"]); }
+            set { properties["DreamShieldRuntimeId"].setValue<int>(value); }
         }
 
 
@@ -429,8 +421,8 @@ namespace DorreTix
         /***********COMPILATION OPTIONS***********/
 
 
-        DaldeVia.Data.IDataEntry s;
-        public DaldeVia.Data.IDataEntry InstanceCompilerWithUpdateDescriptors_Item { get => s; set => s=value; }
+        DreamShield.Data.IDataEntry s;
+        public DreamShield.Data.IDataEntry InstanceCompilerWithUpdateDescriptors_Item { get => s; set => s=value; }
 
 
         [Description("localized:DaldeVia.Installer.Compiler,GUI.Pages.CompilerOutputDir")]
@@ -515,9 +507,9 @@ namespace DorreTix
             get { return properties["CompileWithUpdateDescriptors_Path"].Value; }
             set { properties["CompileWithUpdateDescriptors_Path"].Value=value; }
         }
-        public bool CreateDaldeViaApplicationPackage {
-            get { return DatabaseUtils.SafeGetBool(properties["CreateDaldeViaApplicationPackage"],false); }
-            set { properties["CreateDaldeViaApplicationPackage"].setValue<bool>(value); }
+        public bool CreateDreamShieldApplicationPackage {
+            get { return DatabaseUtils.SafeGetBool(properties["CreateDreamShieldApplicationPackage"],false); }
+            set { properties["CreateDreamShieldApplicationPackage"].setValue<bool>(value); }
         }
 
         public IDataEntry ComponentsRegKey { get { return Key.Child(ComponentsReg); } }

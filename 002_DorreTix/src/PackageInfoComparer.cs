@@ -1,9 +1,8 @@
 using System;
-using DaldeVia;
-using DaldeVia.Data;
-using DaldeVia.Data.Implementations.Luna;
-using DaldeVia.Data.Models;
-using DaldeVia.Data.Models.DataBound;
+using DreamShield;
+using DreamShield.Data;
+using DreamShield.Data.Implementations.Luna;
+using DreamShield.Data.Models;
 
 
 namespace DorreTix

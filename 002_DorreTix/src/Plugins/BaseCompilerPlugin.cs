@@ -7,7 +7,7 @@ namespace DorreTix.Plugins
     /// </summary>
     public abstract class BaseCompilerPlugin :
 
-        DaldeVia.Extentions.DefaultExtention,
+        DreamShield.Extentions.DefaultExtention,
         ICompilerPlugin
     {
         /// <summary>

@@ -1,6 +1,6 @@
 using System;
-using DaldeVia.IDE.Commons;
-using DaldeVia.Extentions.Collection;
+using DreamShield.IDE.Commons;
+using DreamShield.Extentions.Collection;
 
 namespace DorreTix.Plugins
 {

@@ -2,7 +2,6 @@ using System.IO;
 using System.Reflection;
 using DreamShield.Extentions.Collection;
 using DreamShield.Data;
-using DorreTix.Resources;
 
 namespace DorreTix.Plugins
 {
