@@ -39,6 +39,11 @@ namespace DorreTix.Tests
         public void CompileProject_PacksBothComponentsWithTheirFiles()
         {
             CInstallerProject project = NewProject("TwoComponents");
+            project.MediasContainer[project.DefaultMediaName].CompressionMethod = DreamShield.Deployment.CompressionMethod.GZip;
+            CInstallerMedia separate = project.MediasContainer["Separate"];
+            separate.EmbedMediaInSetup = false;
+            separate.CompressionMethod = DreamShield.Deployment.CompressionMethod.LZMA;
+            Component(project, "Docs").ComponentMedia = "Separate";
             TestCompiler compiler = Compile(project, true);
 
             Assert.Contains("info Success [] Compilation succeeded.", compiler.Messages);
@@ -49,7 +54,9 @@ namespace DorreTix.Tests
             string[] names = root.ChildNames.Select(n => root.Child(n)["ComponentName"].Value).ToArray();
             Assert.Contains("App", names);
             Assert.Contains("Docs", names);
-            Assert.True(File.Exists(Path.Combine(Output(project), "DEFAULT_CD", "Data.cd")));
+            Assert.True(File.Exists(Path.Combine(Output(project), "DEFAULT_CD", "Separate.ddf")));
+            Assert.Equal("CD par défaut", Open(PackagePath(project)).Child("CDs/-Default-")["CDTitle"].Value);
+            Assert.Equal("TwoComponents", Open(Path.Combine(Output(project), "DEFAULT_CD", "Data.cd")).Child("CD")["CDApplicationName"].Value);
         }
 
         [Fact]

@@ -28,6 +28,10 @@ namespace DorreTix.Tests
             media.CompressionMethod = CompressionMethod.LZMA;
             CInstallerComponentDefinition plugins = Component(project, "App").Child(Guid.NewGuid(), true);
             plugins.ComponentName = "Plugins";
+            var log = new DataTable();
+            log.Columns.Add("Level", typeof(MessageLevel));
+            log.Rows.Add(MessageLevel.Warning);
+            CBaseCompiler.SaveLog(project.Database, log);
             string file = Path.Combine(TempDir("Copy"), "Model.dsproj");
             project.SaveCopyAs(file, false);
 
@@ -39,6 +43,9 @@ namespace DorreTix.Tests
             Assert.Equal(CompressionMethod.LZMA, copy.MediasContainer["Extra"].CompressionMethod);
             Assert.Equal("Plugins", copy.ComponentByGuid(plugins.ComponentGuid).ComponentName);
             Assert.Equal(project.DefaultMediaName, copy.DefaultMediaName);
+            var loaded = new DataTable();
+            CBaseCompiler.LoadLog(copy.Database, loaded);
+            Assert.Equal(MessageLevel.Warning, (MessageLevel)loaded.Rows[0]["Level"]);
             Assert.Throws<IOException>(() => project.SaveCopyAs(file, false));
         }
 

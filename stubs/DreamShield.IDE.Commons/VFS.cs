@@ -243,7 +243,8 @@ namespace DreamShield.IO.Utils.VFS
         internal void Store(byte[] data)
         {
             var output = new MemoryStream();
-            switch (CompressionMethod)
+            // No data is kept as no bytes, whatever the method; Read gives it back as it is.
+            switch (data.Length == 0 ? CompressionMethod.None : CompressionMethod)
             {
                 case CompressionMethod.GZip:
                     using (var z = new GZipStream(output, CompressionMode.Compress, true)) z.Write(data, 0, data.Length);
