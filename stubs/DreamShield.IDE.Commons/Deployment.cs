@@ -158,9 +158,7 @@ namespace DreamShield.Deployment.Listers
     /// </summary>
     public class ListersComponentFilesDescriptors
     {
-        public ListersComponentFilesDescriptors(PackageComponent component) { Component = component; }
-
-        public PackageComponent Component { get; private set; }
+        public ListersComponentFilesDescriptors(PackageComponent component) { }
     }
 }
 

@@ -92,30 +92,10 @@ namespace DreamShield.IDE.Commons.Gui.CommonControls
     public sealed class AutomatedPropertyCommandAttribute : Attribute
     {
         /// <summary>
-        /// Creates the attribute.
+        /// Creates the attribute; nothing reads its values.
         /// </summary>
         public AutomatedPropertyCommandAttribute(string commandKind, string methodName, string caption, bool enabled, int width)
         {
-            CommandKind = commandKind;
-            MethodName = methodName;
-            Caption = caption;
-            Enabled = enabled;
-            Width = width;
         }
-
-        /// <summary>Gets the kind of command (e.g. "ADD").</summary>
-        public string CommandKind { get; }
-
-        /// <summary>Gets the name of the method the command calls.</summary>
-        public string MethodName { get; }
-
-        /// <summary>Gets the button caption.</summary>
-        public string Caption { get; }
-
-        /// <summary>Gets a value indicating whether the command is enabled.</summary>
-        public bool Enabled { get; }
-
-        /// <summary>Gets the button width.</summary>
-        public int Width { get; }
     }
 }
