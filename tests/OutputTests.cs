@@ -56,6 +56,7 @@ namespace DorreTix.Tests
             Assert.Contains("Url : http://downloads.invalid/web", File.ReadAllText(Path.Combine(deploy, "web/web-packages/Url_Infos.txt")));
             Assert.True(online.EnableDreamFromTheWeb);
             Assert.False(project.CreateSFXArchive);
+            Assert.False(project.IncludeNativeLauncherRuntimes);
         }
 
         [Fact]

@@ -66,6 +66,7 @@ namespace DorreTix.Tests
         {
             CInstallerProject project = NewProject("Update");
             CInstallerComponentDefinition old = AddComponent(project, "Old");
+            CInstallerComponentDefinition oldPart = old.Child(Guid.NewGuid(), true);
             Compile(project, true);
             string descriptor = Path.Combine(TempDir("Descriptor"), "Update.dspinfo");
             File.Copy(Path.Combine(Output(project), "Update 1.0.0.0.dspinfo"), descriptor);
@@ -83,6 +84,8 @@ namespace DorreTix.Tests
             Assert.Equal(ComponentUpdateMode.Update, package.PackageComponents.FindComponent(Component(project, "App").ComponentGuid).ComponentUpdateMode);
             Assert.Equal(ComponentUpdateMode.Exclude, package.PackageComponents.FindComponent(Component(project, "Docs").ComponentGuid).ComponentUpdateMode);
             Assert.Equal(ComponentUpdateMode.Delete, package.PackageComponents.FindComponent(old.ComponentGuid).ComponentUpdateMode);
+            // A child is deleted with its parent, though it is not flagged itself.
+            Assert.Equal(ComponentUpdateMode.Delete, package.PackageComponents.FindComponent(oldPart.ComponentGuid).ComponentUpdateMode);
             package.Close();
 
             string info = Path.Combine(TempDir("Info"), "Update.dsinfo");

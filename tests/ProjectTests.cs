@@ -47,6 +47,9 @@ namespace DorreTix.Tests
             CBaseCompiler.LoadLog(copy.Database, loaded);
             Assert.Equal(MessageLevel.Warning, (MessageLevel)loaded.Rows[0]["Level"]);
             Assert.Throws<IOException>(() => project.SaveCopyAs(file, false));
+            Assert.False(copy.Closed);
+            copy.Close();
+            Assert.True(copy.Closed);
         }
 
         [Fact]

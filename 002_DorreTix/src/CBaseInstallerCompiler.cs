@@ -48,12 +48,12 @@ namespace DorreTix
         /// <returns>True on success</returns>
         public virtual bool Compile(CInstallerProject project)
         {
-            // The states are cleared before the reentrancy check, so a second Compile call made
-            // during a run also resets the running compile's error and cancel flags.
-            IsInErrorState = false;
-            IsInCancelState = false;
+            // The states are cleared after the reentrancy check, so a second Compile call made
+            // during a run leaves the running compile's error and cancel flags as they are.
             if (in_compile)
                 throw new InvalidOperationException("Already in compile");
+            IsInErrorState = false;
+            IsInCancelState = false;
             in_compile = true;
             bool Success = false;
             ResetLog();

@@ -1383,7 +1383,7 @@ namespace DorreTix
 					|| (hasUpdateMode && (UpdateModes[p_component] == CompilerComponentUpdateMode.DeleteComponent || UpdateModes[p_component] == CompilerComponentUpdateMode.ExcludeComponent)))
 				{
 					IgnoredComponents.Add(p_component.ComponentGuid);
-					component.ComponentUpdateMode = p_component.ComponentDeleteFromUpdate ? ComponentUpdateMode.Delete : ComponentUpdateMode.Exclude;
+					component.ComponentUpdateMode = p_component.ComponentDeleteFromUpdate || UpdateModes[p_component] == CompilerComponentUpdateMode.DeleteComponent ? ComponentUpdateMode.Delete : ComponentUpdateMode.Exclude;
 				}
 				else if (hasUpdateMode && UpdateModes[p_component] == CompilerComponentUpdateMode.UpdateComponent)
 				{
@@ -1875,8 +1875,8 @@ namespace DorreTix
 			{
 				string outputdir0 = project.CompilerOutputDir;
 				bool c_sfx = project.CreateSFXArchive;
-				bool c_rt = project.IncludeNativeLauncherRuntimes;
-				c_rt = true;
+				bool c_rt0 = project.IncludeNativeLauncherRuntimes;
+				bool c_rt = true;
 				bool c_l = project.IncludeNativeLauncher;
 
 				string sfx_exe_url = "";
@@ -2014,7 +2014,7 @@ namespace DorreTix
 					// and on exceptions, so the caller's project is left unchanged.
 					project.CompilerOutputDir = outputdir0;
 					project.CreateSFXArchive = c_sfx;
-					project.IncludeNativeLauncherRuntimes = c_rt;
+					project.IncludeNativeLauncherRuntimes = c_rt0;
 					project.IncludeNativeLauncher = c_l;
 				}
 			}

@@ -132,7 +132,7 @@ namespace DorreTix
         /************* DATABASE AND VFS ELEMENTS ********************/
 
 
-        public bool Closed { get { return !(db == null); } }
+        public bool Closed { get { return db == null; } }
 
         /// <summary>
         /// Only this method resets db, properties and filesDef, so after Close the database-backed

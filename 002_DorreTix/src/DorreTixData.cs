@@ -184,7 +184,8 @@ namespace DorreTix
             // Passing false keeps the executable's other resources. Only the entries written below
             // are added or replaced.
             IntPtr pUpdateRes = BeginUpdateResource(execFileName, false);
-            System.Diagnostics.Debug.Assert(pUpdateRes != IntPtr.Zero);
+            if (pUpdateRes == IntPtr.Zero)
+                throw new Win32Exception(Marshal.GetLastWin32Error());
 
             byte[] iconGroupData = iconFile.CreateIconGroupData(iconBaseID);
 

@@ -41,8 +41,8 @@ namespace DorreTix
         #region Project Info
 
         /// <summary>
-        /// Creates the database at file_path and always commits and closes it, even when generation
-        /// throws, so a partial tree may be saved.
+        /// Creates the database at file_path, commits it once generation succeeds and always closes
+        /// it, so a failed generation saves no partial tree.
         /// </summary>
         public virtual void GenerateProjectInfoFile(String file_path, CInstallerProject refProject)
         {
@@ -52,10 +52,10 @@ namespace DorreTix
             {
                 var root = database.RootKey;
                 GenerateProjectInfoFile(root, refProject);
+                database.Commit();
             }
             finally
             {
-                database.Commit();
                 database.Close();
             }
         }
@@ -103,8 +103,7 @@ namespace DorreTix
         #region PackageInfo
 
         /// <summary>
-        /// Same commit-and-close in finally as the project overload; an exception still leaves the
-        /// written entries committed.
+        /// Same commit and close as the project overload; an exception leaves nothing committed.
         /// </summary>
         public virtual void GeneratePackageInfoFile(String file_path, InstallationPackage refPackage)
         {
@@ -114,10 +113,10 @@ namespace DorreTix
             {
                 var root = database.RootKey;
                 GeneratePackageInfoFile(root, refPackage);
+                database.Commit();
             }
             finally
             {
-                database.Commit();
                 database.Close();
             }
         }
