@@ -35,10 +35,6 @@ namespace DreamShieldBindingCompiler
         {
             if (!Initialized)
             {
-                // The flag is set before loading, so if any later step throws, further calls
-                // return at once and initialization is not retried in this process.
-                Initialized = true;
-
                 // Assembly.LoadFile needs an absolute path and throws FileNotFoundException when
                 // the file is missing, so a relative dreamshieldPath fails here.
                 Assembly asm = Assembly.LoadFile(Path.Combine(dreamshieldPath, "DreamShield.IDE.Commons.dll"));
@@ -58,6 +54,10 @@ namespace DreamShieldBindingCompiler
                 // This must run after the resolver knows the suite's folder, since it reaches
                 // types that live in the suite's assemblies.
                 InitializeSecond();
+
+                // The flag is set only once every step succeeded, so a call that throws may be
+                // retried, for example with a corrected path.
+                Initialized = true;
             } // if (!Initialized)
         }
 

@@ -197,14 +197,20 @@ namespace DreamShieldBindingCompiler
             // Unlike CompileProject, this converts without compiling; no messages are raised and
             // the return is always true, so failures surface only as exceptions.
             DorreTix.CInstallerProject prj = XmlCompiler.DeSerialize(fileName);
-            // FileMode.Create overwrites an existing file at generatedDscproj, and a conversion
-            // that throws while writing leaves a partial file there.
-            using (FileStream st = new FileStream(generatedDscproj, FileMode.Create))
+            try
             {
-                // The copy is written to the stream; the deserialized project itself is not closed
-                // here.
-                prj.CommitAsCopy(st);
-            } // using
+                // FileMode.Create overwrites an existing file at generatedDscproj, and a conversion
+                // that throws while writing leaves a partial file there.
+                using (FileStream st = new FileStream(generatedDscproj, FileMode.Create))
+                {
+                    prj.CommitAsCopy(st);
+                } // using
+            }
+            finally
+            {
+                // As in CompileProject, the deserialized project is closed even when writing throws.
+                prj.Close();
+            } // try .. finally
             return true;
         }
 
