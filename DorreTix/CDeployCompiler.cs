@@ -42,7 +42,7 @@ namespace DorreTix
 		/// <summary>
 		/// The serializer is created once and shared by every compiler instance.
 		/// </summary>
-		private static XmlSerializer serializerDotNet = global::System.Xml.Serialization.XmlSerializerConstructionHelper.CreateSerializer(typeof(DotNetFxesRuntimes));
+		private static XmlSerializer serializerDotNet = new XmlSerializer(typeof(DotNetFxesRuntimes));
 
 		#endregion
 

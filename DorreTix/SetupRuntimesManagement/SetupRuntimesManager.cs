@@ -16,7 +16,7 @@ namespace DorreTix.SetupRuntimesManagement
         /// <summary>
         /// Static so the serializer is built once per process rather than for every manager.
         /// </summary>
-        private static XmlSerializer setupRuntimesSerializer = XmlSerializerConstructionHelper.CreateSerializer(typeof(SetupRuntimes));
+        private static XmlSerializer setupRuntimesSerializer = new XmlSerializer(typeof(SetupRuntimes));
         //Variables
         private String _runtimesFileDirectory;      // Valeur par défaut : '[Chemin de l'application]\DSInstaller\Starts'
         private String _runtimesFile;               // Valeur par défaut : '[chemin défini par _runtimesFileDirectory]\Runtimes.xml'

@@ -551,14 +551,3 @@ namespace DreamShield.Deployment.Executable
         public void Close() { database.Close(); }
     }
 }
-
-namespace System.Xml.Serialization
-{
-    /// <summary>
-    /// Builds XmlSerializers.
-    /// </summary>
-    public static class XmlSerializerConstructionHelper
-    {
-        public static XmlSerializer CreateSerializer(Type type) { return new XmlSerializer(type); }
-    }
-}
