@@ -140,7 +140,7 @@ namespace DorreTix
 			string lpString,
 			string lpFileName);
 
-        public static global::DorreTix.SetupRuntimesManagement.SetupRuntimesManager RuntimesManager { get; protected set; }
+        public static DorreTix.SetupRuntimesManagement.SetupRuntimesManager RuntimesManager { get; protected set; }
 
 		/// <summary>
 		/// Assigne les informations du constructeur de package.
@@ -2095,9 +2095,9 @@ namespace DorreTix
 
         private static void LoadPlugins()
         {
-            foreach (global::DreamShield.Extentions.ExtentionModel extab in global::DreamShield.Extentions.ExtentionsMem.DefaultExtentionsMem.getExtentions("{4A91E378-3BAB-4084-8F19-A3C797A8FA4B}").Values)
+            foreach (ExtentionModel extention in ExtentionsMem.DefaultExtentionsMem.getExtentions(BaseCompilerPlugin.CompilerPluginType).Values)
             {
-                global::DorreTix.Plugins.ICompilerPlugin plugin = extab as global::DorreTix.Plugins.ICompilerPlugin;
+                ICompilerPlugin plugin = extention as ICompilerPlugin;
                 if (plugin != null)
                     CompilerPluginObjects.Add(plugin);
             }
