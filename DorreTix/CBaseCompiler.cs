@@ -454,7 +454,7 @@ namespace DorreTix
                 using (var db = LunaDatabaseFactory.Factory.Create(file_name, true))
                 {
                     SaveLog(db, LastLog);
-                    ((IComitable)db).Commit();
+                    db.Commit();
                 }
             }
             catch (Exception ex)

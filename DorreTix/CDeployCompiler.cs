@@ -481,14 +481,12 @@ namespace DorreTix
 		{
 			// "SFX" is appended directly to the output directory string, without adding a
 			// separator.
-			string outputSFXdir = this.outputDir + "SFX";
-			return outputSFXdir;
+			return this.outputDir + "SFX";
 		}
 
 		private string GetSFXExePath(string outputSFXdir)
 		{
-			string sfx_exe_path = outputSFXdir + Path.DirectorySeparatorChar.ToString() + GetSFXFileName() + ".exe";
-			return sfx_exe_path;
+			return outputSFXdir + Path.DirectorySeparatorChar.ToString() + GetSFXFileName() + ".exe";
 		}
 
 		public virtual string GetSFXFileName()
@@ -1208,7 +1206,6 @@ namespace DorreTix
 			try
 			{
 				// The runtime package is taken from the package created in this pass.
-				kernelRuntime = null;
 				kernelRuntime = output_mainPackage.RuntimePackage;
 
 				// Analyse les médias et crée les CDs nécessaires.

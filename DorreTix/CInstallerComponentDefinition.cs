@@ -173,7 +173,7 @@ namespace DorreTix
               Cache[proj] = new Dictionary<IDataEntry,CInstallerComponentDefinition>();
             CInstallerComponentDefinition result =
               new CInstallerComponentDefinition(proj, key);
-            ((IDatabaseDeletable)result.Key).OnBeforeDelete += delegate(object sender, EventArgs e)
+            result.Key.OnBeforeDelete += delegate(object sender, EventArgs e)
             {
               if (Cache.ContainsKey(proj) && Cache[proj].ContainsKey(key))
               {
@@ -205,13 +205,12 @@ namespace DorreTix
 
         private void InitDatasRegistry()
         {
-            // Each hive directory is created under RegistryData for its side effect; the local
-            // variables are not used afterwards.
-            IVFSDirectory HKEY_CURRENT_USER = EmbeddedRegistryRoot.GetDirectory("HKEY_CURRENT_USER", true);
-            IVFSDirectory HKEY_CURRENT_CONFIG = EmbeddedRegistryRoot.GetDirectory("HKEY_CURRENT_CONFIG", true);
-            IVFSDirectory HKEY_CLASSES_ROOT = EmbeddedRegistryRoot.GetDirectory("HKEY_CLASSES_ROOT", true);
-            IVFSDirectory HKEY_LOCAL_MACHINE = EmbeddedRegistryRoot.GetDirectory("HKEY_LOCAL_MACHINE", true);
-            IVFSDirectory HKEY_USERS = EmbeddedRegistryRoot.GetDirectory("HKEY_USERS", true);
+            // Each hive directory is created under RegistryData.
+            EmbeddedRegistryRoot.GetDirectory("HKEY_CURRENT_USER", true);
+            EmbeddedRegistryRoot.GetDirectory("HKEY_CURRENT_CONFIG", true);
+            EmbeddedRegistryRoot.GetDirectory("HKEY_CLASSES_ROOT", true);
+            EmbeddedRegistryRoot.GetDirectory("HKEY_LOCAL_MACHINE", true);
+            EmbeddedRegistryRoot.GetDirectory("HKEY_USERS", true);
         }
 
         /// <summary>
@@ -409,18 +408,18 @@ namespace DorreTix
             {
                 // The root key named "PacketsDef" has no GUID of its own and reports Guid.Empty.
                 // Every other key name must be a GUID string.
-                if (((INamableObject)Key).Name.Equals("PacketsDef", StringComparison.OrdinalIgnoreCase))
+                if (Key.Name.Equals(CInstallerProject.ComponentsDef, StringComparison.OrdinalIgnoreCase))
                     return Guid.Empty;
                 else
-                    return new Guid(((INamableObject)Key).Name);
+                    return new Guid(Key.Name);
             }
             set
             {
                 // Renaming the key is how the GUID changes. The root cannot be renamed, because
                 // its fixed name is what marks it as the root.
-                if (((INamableObject)Key).Name.Equals("PacketsDef", StringComparison.OrdinalIgnoreCase))
+                if (Key.Name.Equals(CInstallerProject.ComponentsDef, StringComparison.OrdinalIgnoreCase))
                     throw new ReadOnlyException("Cannot assign RootKey guid");
-                ((INamableObject)Key).Name = value.ToString();
+                Key.Name = value.ToString();
             }
         }
 
@@ -448,7 +447,7 @@ namespace DorreTix
         public override void Delete()
         {
             // Deleting the root is refused because it owns the whole component tree.
-            if (((INamableObject)Key).Name.Equals("PacketsDef", StringComparison.OrdinalIgnoreCase))
+            if (Key.Name.Equals(CInstallerProject.ComponentsDef, StringComparison.OrdinalIgnoreCase))
                 throw new ReadOnlyException("Cannot delete RootKey");
             base.Delete();
         }

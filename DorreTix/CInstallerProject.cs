@@ -111,7 +111,7 @@ namespace DorreTix
                         );
                     }
 
-                    (dv as DoubleVersion).Modified += delegate { SaveProductVersionRef(); };
+                    dv.Modified += delegate { SaveProductVersionRef(); };
 
                     this.productVersionRef = dv;
 

@@ -48,7 +48,7 @@ namespace DreamShieldBindingCompiler
                 extRes.GetMethod("InstallResolver", BindingFlags.Public | BindingFlags.Static).Invoke(null, new object[] { AppDomain.CurrentDomain});
                 // The cast assumes the static property returns a List<string>; any other type
                 // throws InvalidCastException.
-                System.Collections.Generic.List<string> dirs = (System.Collections.Generic.List<string>)extRes.GetProperty("AdditionnalDirectories", BindingFlags.Static | BindingFlags.Public).GetValue(null, null);
+                List<string> dirs = (List<string>)extRes.GetProperty("AdditionnalDirectories", BindingFlags.Static | BindingFlags.Public).GetValue(null, null);
                 dirs.Add(dreamshieldPath);
 
                 // This must run after the resolver knows the suite's folder, since it reaches

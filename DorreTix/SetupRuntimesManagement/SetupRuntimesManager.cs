@@ -42,13 +42,11 @@ namespace DorreTix.SetupRuntimesManagement
         //Constructeur
         public SetupRuntimesManager()
         {
-            SetupRuntimesManager manager = this;
-
             // Resolves to <assembly dir>\DSInstaller\Starts; runtime file paths in the XML are
             // relative to this directory.
-            manager.RuntimesFileDirectory = Utils.CombinePaths(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "DSInstaller", "Starts");
-            manager.RuntimesFile = Utils.CombinePaths(RuntimesFileDirectory, "Runtimes.xml");
-            manager.Runtimes = new Dictionary<int, SetupRuntimes_Runtime>();
+            RuntimesFileDirectory = Utils.CombinePaths(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "DSInstaller", "Starts");
+            RuntimesFile = Utils.CombinePaths(RuntimesFileDirectory, "Runtimes.xml");
+            Runtimes = new Dictionary<int, SetupRuntimes_Runtime>();
 
             // Chargement des runtimes du fichier XML
             LoadRuntimes();
