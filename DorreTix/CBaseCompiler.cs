@@ -123,17 +123,17 @@ namespace DorreTix
             // SaveLog.
             if (!EnableLogging)
                 return;
-            string _d = "";
+            string dataText = "";
             if (data != null)
-                _d = data.ToString();
+                dataText = data.ToString();
             // Each non-empty line becomes its own row with its own index. For example, "a\n\nb"
             // adds rows 0 and 1. A null message throws here, before the callback is reached.
-            string[] m = message.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            foreach (string ms in m)
+            string[] lines = message.Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            foreach (string line in lines)
             {
                 // The id is stored both as a number and as its enum name, so a saved log can still
                 // be read if the enum values are renumbered.
-                LastLog.Rows.Add(lastIndex, level, ((int)id), id.ToString(), ms, source, _d);
+                LastLog.Rows.Add(lastIndex, level, ((int)id), id.ToString(), line, source, dataText);
                 lastIndex++;
             }
         }

@@ -269,7 +269,7 @@ namespace DorreTix
 						if (fxEntry.Version == fxVersion)
 						{
 							string path = natives_dir + Path.Combine("DotNet", fxEntry.LocalPath);
-							string fxVersion_ = fxEntry.OutputVersion;
+							string outputVersion = fxEntry.OutputVersion;
 							string destPath = Path.Combine(outputDir, "config.ini");
 
 							if (!String.IsNullOrEmpty(CurrentProject.AdditionnalConfigIniText))
@@ -292,7 +292,7 @@ namespace DorreTix
 							// WritePrivateProfileString creates the file and the section if
 							// needed, and overwrites existing keys with the same names.
 							WritePrivateProfileString("Framework", "fileName", "dotnetfx.exe", Path.Combine(outputDir, "config.ini"));
-							WritePrivateProfileString("Framework", "Version", fxVersion_, Path.Combine(outputDir, "config.ini"));
+							WritePrivateProfileString("Framework", "Version", outputVersion, Path.Combine(outputDir, "config.ini"));
 							WritePrivateProfileString("Framework", "downloadUrl", fxEntry.DownloadUrl, Path.Combine(outputDir, "config.ini"));
 							
 							if (CurrentProject.IncludeNativeLauncherRuntimes)
@@ -357,8 +357,8 @@ namespace DorreTix
 				SevenZipCompressFolder(natives_dir, OutputDirs[target_cd], sfxArchiveData);
 
 				//Copie SFX stub
-				string sfxx = natives_dir + "7zS.sfx";
-				File.Copy(sfxx, outputSFXdir + Path.DirectorySeparatorChar.ToString() + GetSFXFileName() + ".exe");
+				string sfxStub = natives_dir + "7zS.sfx";
+				File.Copy(sfxStub, outputSFXdir + Path.DirectorySeparatorChar.ToString() + GetSFXFileName() + ".exe");
 				if (File.Exists(Path.Combine(OutputDir, "Setup.ico")))
 					IconInjector.InjectIcon(outputSFXdir + Path.DirectorySeparatorChar.ToString() + GetSFXFileName() + ".exe", Path.Combine(OutputDir, "Setup.ico"));
 
@@ -533,10 +533,10 @@ namespace DorreTix
 			Target_CreateCDS();
 			ErrorMethodCheck();
 
-			string outputDir0 = OutputDirs[CurrentProject.CDsContainer.DefaultCD];
+			string defaultCDOutputDir = OutputDirs[CurrentProject.CDsContainer.DefaultCD];
 			// The main package is named after the product, with ".ddmerge" for a merge module and
 			// ".ddins" otherwise.
-			output_mainPackagePath = Path.Combine(outputDir0, currentProject.ProductName + (CurrentProject.BuildAsMergeModule ? ".ddmerge" : ".ddins"));
+			output_mainPackagePath = Path.Combine(defaultCDOutputDir, currentProject.ProductName + (CurrentProject.BuildAsMergeModule ? ".ddmerge" : ".ddins"));
 
 			//On crée le package principal et on l'initialise.
 			if (CurrentProject.BuildAsMergeModule && CurrentProject.CDsContainer.ChildCount > 1)
@@ -916,7 +916,7 @@ namespace DorreTix
 			ErrorMethodCheck();
 
 			FileStream src_fs = null;
-			string tmp2 = null;
+			string tempCopy = null;
 			try
 			{
 				// When the source cannot be opened, for example because it is locked, a copy in a
@@ -926,17 +926,17 @@ namespace DorreTix
 			}
 			catch (IOException)
 			{
-				tmp2 = TemporaryStream.GenerateTempFileName();
+				tempCopy = TemporaryStream.GenerateTempFileName();
 				try
 				{
-					File.Copy(src, tmp2, true);
-					src_fs = new FileStream(tmp2, FileMode.Open, FileAccess.Read);
+					File.Copy(src, tempCopy, true);
+					src_fs = new FileStream(tempCopy, FileMode.Open, FileAccess.Read);
 				}
 				catch
 				{
 					try { src_fs.Close(); }
 					catch { }
-					try { File.Delete(tmp2); }
+					try { File.Delete(tempCopy); }
 					catch { }
 					throw;
 				}
@@ -969,11 +969,11 @@ namespace DorreTix
 			}
 			finally
 			{
-				if (tmp2 != null && tmp2 != "" && File.Exists(tmp2))
+				if (tempCopy != null && tempCopy != "" && File.Exists(tempCopy))
 				{
 					try
 					{
-						File.Delete(tmp2);
+						File.Delete(tempCopy);
 					}
 					catch { }
 				}
@@ -1004,17 +1004,17 @@ namespace DorreTix
 		private void HandleExtendedKey(IVFSFile src_file, IVFSFile target_file, IVFSDirectory target_dir, IVFSFile target_file_media, IVFSDirectory media_dir, string target_dir_name
 			, PackageComponentContainer component, IVFSDirectory project_dir)
 		{
-			string src_dynamicTarget = null, dst_dynamicTarget = null;
+			string linkIcon = null, linkTarget = null;
 
 			switch (src_file.Meta["$ext"].Value)
 			{
 				case "$lnk":
-					src_dynamicTarget = src_file.Meta["SCIcon"].Value;
-					dst_dynamicTarget = src_file.Meta["SCTarget"].Value;
-					if (src_dynamicTarget != null && src_dynamicTarget != "")
-						CheckLinkFileExists(src_file, src_dynamicTarget);
-					if (dst_dynamicTarget != null && dst_dynamicTarget != "")
-						CheckLinkFileExists(src_file, dst_dynamicTarget);
+					linkIcon = src_file.Meta["SCIcon"].Value;
+					linkTarget = src_file.Meta["SCTarget"].Value;
+					if (linkIcon != null && linkIcon != "")
+						CheckLinkFileExists(src_file, linkIcon);
+					if (linkTarget != null && linkTarget != "")
+						CheckLinkFileExists(src_file, linkTarget);
 					else
 					{
 						HandleWarning(CCompilerMessageId.WarningShellLinkEmptyTarget,
@@ -1022,8 +1022,8 @@ namespace DorreTix
 							src_file.FullNameFrom(CurrentProject.EmbeddedFilesRoot));
 					}
 
-					target_file.Meta["SCIcon"].Value = src_dynamicTarget;
-					target_file.Meta["SCTarget"].Value = dst_dynamicTarget;
+					target_file.Meta["SCIcon"].Value = linkIcon;
+					target_file.Meta["SCTarget"].Value = linkTarget;
 					target_file.Meta["SCDescription"].Value = src_file.Meta["SCDescription"].Value;
 					target_file.Meta["SCArgs"].Value = src_file.Meta["SCArgs"].Value;
 					target_file.Meta["SCDir"].Value = src_file.Meta["SCDir"].Value;
@@ -1345,7 +1345,7 @@ namespace DorreTix
 		/// <summary>
 		/// Crée dans le package le composant correspondant au composant du projet, puis ses sous-composants.
 		/// </summary>
-		private void Target_ParseProjectComponents(PackageComponent parentComponent, Guid pk, CInstallerComponentDefinition p_component)
+		private void Target_ParseProjectComponents(PackageComponent parentComponent, Guid componentGuid, CInstallerComponentDefinition p_component)
 		{
 			if (p_component.ComponentGuid == Guid.Empty)
 				HandleError(CCompilerMessageId.ErrorEmptyComponentGuid, langFmt(CCompilerMessageId.ErrorEmptyComponentGuid), "", p_component);
@@ -1607,19 +1607,19 @@ namespace DorreTix
 
 		private void ParseDirectory(IVFSDirectory dir)
 		{
-			Guid? component_l = currentProject.GetDefaultComponentForDir(dir);
+			Guid? componentGuid = currentProject.GetDefaultComponentForDir(dir);
 
-			if (!component_l.HasValue)
+			if (!componentGuid.HasValue)
 				HandleError(CCompilerMessageId.ErrorUndefinedComponentForDirectory, langFmt(CCompilerMessageId.ErrorUndefinedComponentForDirectory), "", dir);
 
-			if (!packageComponents.ContainsKey(component_l.Value))
+			if (!packageComponents.ContainsKey(componentGuid.Value))
 				HandleError(CCompilerMessageId.ErrorComponentForDirectoryWasNotFound, langFmt(CCompilerMessageId.ErrorComponentForDirectoryWasNotFound), "", dir);
 
-			PackageComponentContainer component = packageComponents[component_l.Value];
+			PackageComponentContainer component = packageComponents[componentGuid.Value];
 
 
 			// Passer outre les composants ignorés lors d'une mise à jour
-			if (!IgnoredComponents.Contains(component_l.Value))
+			if (!IgnoredComponents.Contains(componentGuid.Value))
 				ParseFiles(component, dir);
 
 			foreach (IVFSDirectory subdir in dir.Directories)
@@ -1876,7 +1876,7 @@ namespace DorreTix
 				bool c_rt = true;
 				bool c_l = project.IncludeNativeLauncher;
 
-				string sfx_exe_url = "";
+				string sfx_exe_web = "";
 				string sfx_exe_s = "";
 
 				try
@@ -1905,7 +1905,7 @@ namespace DorreTix
 					Directory.CreateDirectory(temp_dir);
 					// This path must be read now, because the static pass recompiles into another
 					// OutputDir and GetSFXOutputDir depends on it.
-					sfx_exe_url = GetSFXExePath(GetSFXOutputDir());
+					sfx_exe_web = GetSFXExePath(GetSFXOutputDir());
 
 					//informations des archives détachées
 					List<CInstallerMedia> lmedia_dftw = new List<CInstallerMedia>();
@@ -1959,7 +1959,7 @@ namespace DorreTix
 						string static_dotnet_output_dir = deploy_root + Path.DirectorySeparatorChar + "static-with-dotnet";
 						Directory.CreateDirectory(web_output_dir);
 						Directory.CreateDirectory(static_output_dir);
-						string web_out_file = web_output_dir + Path.DirectorySeparatorChar + Path.GetFileName(sfx_exe_url);
+						string web_out_file = web_output_dir + Path.DirectorySeparatorChar + Path.GetFileName(sfx_exe_web);
 						string static_out_file = static_output_dir + Path.DirectorySeparatorChar + Path.GetFileName(sfx_exe_s);
 						string static_dotnet_out = static_dotnet_output_dir + Path.DirectorySeparatorChar + Path.GetFileName(sfx_exe_s);
 						
@@ -1970,7 +1970,7 @@ namespace DorreTix
 						File.WriteAllText(Path.Combine(deploy_root, "web.url"), DSPathParser.BuildRelativePath(deploy_root, web_out_file, true, true).Replace(System.IO.Path.DirectorySeparatorChar.ToString(), "/"), Encoding.Default);
 
 						File.Copy(sfx_exe_s, static_out_file);
-						File.Copy(sfx_exe_url, web_out_file);
+						File.Copy(sfx_exe_web, web_out_file);
 
 						// The third output reuses the static pass state. With runtimes enabled,
 						// BindNativeRuntimes copies the framework and Windows Installer packages

@@ -421,8 +421,8 @@ namespace DorreTix
         /***********COMPILATION OPTIONS***********/
 
 
-        DreamShield.Data.IDataEntry s;
-        public DreamShield.Data.IDataEntry InstanceCompilerWithUpdateDescriptors_Item { get => s; set => s=value; }
+        DreamShield.Data.IDataEntry instanceCompilerWithUpdateDescriptors_Item;
+        public DreamShield.Data.IDataEntry InstanceCompilerWithUpdateDescriptors_Item { get => instanceCompilerWithUpdateDescriptors_Item; set => instanceCompilerWithUpdateDescriptors_Item=value; }
 
 
         [Description("localized:DaldeVia.Installer.Compiler,GUI.Pages.CompilerOutputDir")]

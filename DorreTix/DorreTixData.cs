@@ -229,7 +229,7 @@ namespace DorreTix
         private bool embedFilesInMedia = true;
         private CompressionMethod compressionMethod = default(CompressionMethod);
         private string cDName = "";
-        private bool enableInstallFromTheWeb = false;
+        private bool enableDreamFromTheWeb = false;
         private string webUrl = "";
 
         protected override bool SerializePropertiesByDefault {get{ return true; }}
@@ -307,10 +307,10 @@ namespace DorreTix
         {
             set
             {
-                enableInstallFromTheWeb = value;
+                enableDreamFromTheWeb = value;
                 Save("EnableDreamFromTheWeb");
             }
-            get{ return enableInstallFromTheWeb; }
+            get{ return enableDreamFromTheWeb; }
         }
 
         [Description("localized:DreamShield.Installer.Compiler,Media_WebUrl")]

@@ -167,22 +167,22 @@ namespace DorreTix
             if (FileInfos.ContainsKey(packageComponent.ComponentGuid))
             {
                 var dict = FileInfos[packageComponent.ComponentGuid];
-                var ekey = new DataEntryList(key.Property("Data/Files"));
-                IDataEntry file_;
+                var filesList = new DataEntryList(key.Property("Data/Files"));
+                IDataEntry fileEntry;
                 FileInfo fi;
                 // Each file becomes one list item; the dictionary keys are not written, only the
                 // FileInfo name, so two keys with the same file name give duplicate SrcName
                 // values.
                 foreach (var element in dict)
                 {
-                    file_ = ekey.Add();
+                    fileEntry = filesList.Add();
                     fi = element.Value.Info;
-                    file_["SrcName"].Value = fi.Name;
+                    fileEntry["SrcName"].Value = fi.Name;
                     // Length and both dates are read from FileInfo at this moment; a file that no
                     // longer exists makes Length throw.
-                    file_["Length"].setValue<Int64>(fi.Length);
-                    file_["CreationDate"].setValue<DateTime>(fi.CreationTime);
-                    file_["ModifyDate"].setValue<DateTime>(fi.LastWriteTime);
+                    fileEntry["Length"].setValue<Int64>(fi.Length);
+                    fileEntry["CreationDate"].setValue<DateTime>(fi.CreationTime);
+                    fileEntry["ModifyDate"].setValue<DateTime>(fi.LastWriteTime);
                 }
             }
         }
